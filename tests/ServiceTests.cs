@@ -1,0 +1,98 @@
+namespace NFCService.Tests
+{
+    public class ServiceTests
+    {
+        private const string Reader0 = "Virtual PCD 00 00";
+        private const string Reader1 = "Virtual PCD 00 01";
+
+        private static string SampleTag => Path.Combine(VirtualTag.Stubs, "sample-tag.hex");
+
+        /// <summary>Starts the service and waits until it answers, so its monitor is running.</summary>
+        private static ServiceProcess StartService()
+        {
+            var service = new ServiceProcess();
+            service.Ask("get_status", "status");
+            return service;
+        }
+
+        [Fact]
+        public void GetReadersAndGetStatusListTheVirtualReaders()
+        {
+            using var service = StartService();
+
+            service.Send("get_readers");
+            Assert.Equal(Reader0, (string?)service.Next("reader_info")["data"]!["name"]);
+            Assert.Equal(Reader1, (string?)service.Next("reader_info")["data"]!["name"]);
+
+            var status = service.Ask("get_status", "status");
+            Assert.Equal(2, (int)status["readersCount"]!);
+            Assert.Equal(2, (int)status["activeReaders"]!);
+            Assert.Equal(0, (int)status["readersWithCards"]!);
+            Assert.Equal(new[] { Reader0, Reader1 }, status["readers"]!.Select(r => (string?)r["name"]));
+        }
+
+        [Fact]
+        public void CommandsAnswerTheirStatusAndUnknownOnesAnError()
+        {
+            using var service = StartService();
+
+            Assert.Equal("NFC service initialized", (string?)service.Ask("initialize", "status"));
+            Assert.Equal("Monitoring for cards", (string?)service.Ask("READ_CARD", "status"));
+            Assert.Equal("Shutting down NFC service", (string?)service.Ask("shutdown", "status"));
+            Assert.Equal("Unknown command: format_card", (string?)service.Ask("format_card", "error")["message"]);
+        }
+
+        [Fact]
+        public void TagLaidOnAReaderIsDetectedWithItsRecord()
+        {
+            using var service = StartService();
+            using var tag = new VirtualTag(SampleTag);
+
+            var card = service.Next("card_detected")["data"]!;
+            Assert.Equal("3B8F8001", (string?)card["uid"]);
+            Assert.Contains("Record 1234", (string?)card["data"]);
+            Assert.Equal("1234", (string?)card["firstRecordNumber"]);
+            Assert.Null((string?)card["error"]);
+
+            service.Send("get_readers");
+            Assert.True((bool)service.Next("reader_info")["data"]!["hasCard"]!);
+        }
+
+        [Fact]
+        public void TagTakenOffIsReportedRemoved()
+        {
+            using var service = StartService();
+            using (new VirtualTag(SampleTag))
+                service.Next("card_detected");
+
+            Assert.Equal(Reader0, (string?)service.Next("card_removed")["data"]!["readerName"]);
+            Assert.Equal(0, (int)service.Ask("get_status", "status")["readersWithCards"]!);
+        }
+
+        [Fact]
+        public void TagWithoutCapabilityContainerIsReportedUnreadable()
+        {
+            var image = Path.GetTempFileName();
+            File.WriteAllText(image, "04 A1 B2 9B C3 D4 E5 80 45 48 00 00");
+            using var service = StartService();
+            using var tag = new VirtualTag(image);
+
+            var card = service.Next("card_detected")["data"]!;
+            Assert.Equal("NFC Forum Type 2 Tag detected - unable to read capability container", (string?)card["data"]);
+            Assert.Null((string?)card["firstRecordNumber"]);
+            File.Delete(image);
+        }
+
+        [Fact]
+        public void ExitEndsTheService()
+        {
+            using var service = StartService();
+
+            service.Send("exit");
+
+            Assert.True(service.Process.WaitForExit(20000));
+            service.Process.WaitForExit();
+            Assert.Contains("NFC Service stopped", service.Stderr);
+        }
+    }
+}
