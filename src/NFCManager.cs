@@ -32,12 +32,12 @@ namespace NFCService
         public NFCManager()
         {
             _readers = new Dictionary<string, ReaderInfo>();
-            // Initialize reports failures through SendMessage, but handlers are attached only
-            // after the constructor returns, so messages raised here reach no subscriber.
-            Initialize();
         }
 
-        private void Initialize()
+        /// <summary>
+        /// Reports through SendMessage, so the owner attaches its handlers before calling it.
+        /// </summary>
+        public void Initialize()
         {
             try
             {

@@ -27,6 +27,7 @@ namespace NFCService
             {
                 _nfcManager = new NFCManager();
                 _nfcManager.MessageReceived += OnMessageReceived;
+                _nfcManager.Initialize();
 
                 WriteDebugLine("NFC Service initialized");
 

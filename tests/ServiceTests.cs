@@ -7,12 +7,37 @@ namespace NFCService.Tests
 
         private static string SampleTag => Path.Combine(VirtualTag.Stubs, "sample-tag.hex");
 
-        /// <summary>Starts the service and waits until it answers, so its monitor is running.</summary>
+        /// <summary>Starts the service and waits until it reports its monitor running.</summary>
         private static ServiceProcess StartService()
         {
             var service = new ServiceProcess();
-            service.Ask("get_status", "status");
+            service.Next("status");
             return service;
+        }
+
+        [Fact]
+        public void StartReportsEachReaderThenSuccess()
+        {
+            using var service = new ServiceProcess();
+
+            foreach (var reader in new[] { Reader0, Reader1 })
+            {
+                var message = service.Next();
+                Assert.Equal("reader_connected", (string?)message["type"]);
+                Assert.Equal(reader, (string?)message["data"]!["readerName"]);
+            }
+            Assert.Equal("NFC Manager initialized successfully", (string?)service.Next()["data"]);
+        }
+
+        [Fact]
+        public void StartWithoutDaemonReportsTheFailureAndKeepsAnswering()
+        {
+            using var service = new ServiceProcess(Path.Combine(Path.GetTempPath(), "no-pcscd.comm"));
+
+            var message = service.Next();
+            Assert.Equal("error", (string?)message["type"]);
+            Assert.StartsWith("Failed to initialize NFC Manager: ", (string?)message["data"]!["message"]);
+            Assert.Equal(0, (int)service.Ask("get_status", "status")["readersCount"]!);
         }
 
         [Fact]
