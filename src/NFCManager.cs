@@ -180,7 +180,9 @@ namespace NFCService
                 {
                     UID = GenerateUIDFromATR(status.GetAtr()),
                     Type = "NFC Forum Type 2",
-                    Standard = "ISO14443A"
+                    Standard = "ISO14443A",
+                    ATR = BitConverter.ToString(status.GetAtr()).Replace("-", ""),
+                    ReaderName = readerName
                 };
 
                 // For NFC Forum Type 2 tags, we need to read from specific pages

@@ -75,6 +75,8 @@ namespace NFCService.Tests
 
             var card = service.Next("card_detected")["data"]!;
             Assert.Equal("3B8F8001", (string?)card["uid"]);
+            Assert.Equal("3B8F8001804F0CA0000003060300030000000068", (string?)card["atr"]);
+            Assert.Equal(Reader0, (string?)card["readerName"]);
             Assert.Contains("Record 1234", (string?)card["data"]);
             Assert.Equal("1234", (string?)card["firstRecordNumber"]);
             Assert.Null((string?)card["error"]);

@@ -3,8 +3,7 @@ using Newtonsoft.Json;
 namespace NFCService.Models
 {
     /// <summary>
-    /// Serialised as the data field of a card_detected message. ATR and ReaderName are never set by
-    /// ReadCard, so they appear as null.
+    /// Serialised as the data field of a card_detected message.
     /// </summary>
     public class CardData
     {
