@@ -91,8 +91,10 @@ namespace NFCService
                 while (_running)
                 {
                     var line = await ReadLineAsync();
-                    // End of input returns null and is skipped like a blank line, so after stdin
-                    // closes the loop keeps spinning and the process stays up until killed.
+                    // End of input returns null and ends the loop; the service keeps reporting
+                    // tags until it is killed.
+                    if (line == null)
+                        break;
                     if (string.IsNullOrWhiteSpace(line))
                         continue;
 
@@ -126,7 +128,7 @@ namespace NFCService
 
         /// <summary>
         /// Console.ReadLine blocks, so it is wrapped in Task.Run; a read exception yields null,
-        /// which the caller treats as a blank line.
+        /// which the caller treats as the end of input.
         /// </summary>
         private static Task<string?> ReadLineAsync()
         {

@@ -7,14 +7,6 @@ namespace NFCService.Tests
 
         private static string SampleTag => Path.Combine(VirtualTag.Stubs, "sample-tag.hex");
 
-        /// <summary>Starts the service and waits until it reports its monitor running.</summary>
-        private static ServiceProcess StartService()
-        {
-            var service = new ServiceProcess();
-            service.Next("status");
-            return service;
-        }
-
         [Fact]
         public void StartReportsEachReaderThenSuccess()
         {
@@ -43,7 +35,8 @@ namespace NFCService.Tests
         [Fact]
         public void GetReadersAndGetStatusListTheVirtualReaders()
         {
-            using var service = StartService();
+            using var service = new ServiceProcess();
+            service.Next("status");
 
             service.Send("get_readers");
             Assert.Equal(Reader0, (string?)service.Next("reader_info")["data"]!["name"]);
@@ -59,7 +52,8 @@ namespace NFCService.Tests
         [Fact]
         public void CommandsAnswerTheirStatusAndUnknownOnesAnError()
         {
-            using var service = StartService();
+            using var service = new ServiceProcess();
+            service.Next("status");
 
             Assert.Equal("NFC service initialized", (string?)service.Ask("initialize", "status"));
             Assert.Equal("Monitoring for cards", (string?)service.Ask("READ_CARD", "status"));
@@ -70,7 +64,8 @@ namespace NFCService.Tests
         [Fact]
         public void TagLaidOnAReaderIsDetectedWithItsRecord()
         {
-            using var service = StartService();
+            using var service = new ServiceProcess();
+            service.Next("status");
             using var tag = new VirtualTag(SampleTag);
 
             var card = service.Next("card_detected")["data"]!;
@@ -88,7 +83,8 @@ namespace NFCService.Tests
         [Fact]
         public void TagTakenOffIsReportedRemoved()
         {
-            using var service = StartService();
+            using var service = new ServiceProcess();
+            service.Next("status");
             using (new VirtualTag(SampleTag))
                 service.Next("card_detected");
 
@@ -101,7 +97,8 @@ namespace NFCService.Tests
         {
             var image = Path.GetTempFileName();
             File.WriteAllText(image, "04 A1 B2 9B C3 D4 E5 80 45 48 00 00");
-            using var service = StartService();
+            using var service = new ServiceProcess();
+            service.Next("status");
             using var tag = new VirtualTag(image);
 
             var card = service.Next("card_detected")["data"]!;
@@ -111,9 +108,22 @@ namespace NFCService.Tests
         }
 
         [Fact]
+        public void ClosedInputStopsCommandsButNotTheService()
+        {
+            using var service = new ServiceProcess();
+            service.Next("status");
+
+            service.Process.StandardInput.Close();
+
+            Assert.False(service.Process.WaitForExit(2000));
+            Assert.Contains("Command processing stopped", service.Stderr);
+        }
+
+        [Fact]
         public void ExitEndsTheService()
         {
-            using var service = StartService();
+            using var service = new ServiceProcess();
+            service.Next("status");
 
             service.Send("exit");
 
