@@ -80,9 +80,9 @@ namespace NFCService.Tests
         public static readonly string Stubs = FindStubs();
         private readonly Process _process;
 
-        public VirtualTag(string image, int port = 35963)
+        public VirtualTag(string image)
         {
-            _process = Process.Start("python3", new[] { Path.Combine(Stubs, "virtual_tag.py"), image, "--port", port.ToString() });
+            _process = Process.Start("python3", new[] { Path.Combine(Stubs, "virtual_tag.py"), image });
         }
 
         private static string FindStubs()
