@@ -97,6 +97,8 @@ namespace NFCService.Tests
         {
             _process.Kill();
             _process.WaitForExit();
+            // pcscd polls vpcd's readers every 400 ms; the next test's service must not find the tag.
+            Thread.Sleep(1000);
         }
     }
 }
