@@ -91,10 +91,12 @@ namespace NFCService
                 while (_running)
                 {
                     var line = await ReadLineAsync();
-                    // End of input returns null and ends the loop; the service keeps reporting
-                    // tags until it is killed.
+                    // End of input returns null and ends the service, as "exit" does.
                     if (line == null)
+                    {
+                        _running = false;
                         break;
+                    }
                     if (string.IsNullOrWhiteSpace(line))
                         continue;
 

@@ -108,15 +108,16 @@ namespace NFCService.Tests
         }
 
         [Fact]
-        public void ClosedInputStopsCommandsButNotTheService()
+        public void ClosedInputEndsTheService()
         {
             using var service = new ServiceProcess();
             service.Next("status");
 
             service.Process.StandardInput.Close();
 
-            Assert.False(service.Process.WaitForExit(2000));
-            Assert.Contains("Command processing stopped", service.Stderr);
+            Assert.True(service.Process.WaitForExit(20000));
+            service.Process.WaitForExit();
+            Assert.Contains("NFC Service stopped", service.Stderr);
         }
 
         [Fact]
