@@ -163,7 +163,8 @@ namespace NFCService
 
         /// <summary>
         /// Emits exactly one message per insert: card_detected (possibly with Error set) or error
-        /// if connecting fails. HasCard is set only after a successful connect.
+        /// if connecting fails. HasCard is set after a successful connect, before the pages are read,
+        /// so a removal during the read clears it.
         /// </summary>
         private void ReadCard(string readerName)
         {
@@ -184,6 +185,14 @@ namespace NFCService
                     ATR = BitConverter.ToString(status.GetAtr()).Replace("-", ""),
                     ReaderName = readerName
                 };
+
+                lock (_lock)
+                {
+                    if (_readers.ContainsKey(readerName))
+                    {
+                        _readers[readerName].HasCard = true;
+                    }
+                }
 
                 // For NFC Forum Type 2 tags, we need to read from specific pages
                 // Capability Container is at page 3, NDEF data starts at page 4
@@ -264,14 +273,6 @@ namespace NFCService
                     // instead of a top-level error.
                     cardData.Error = $"Failed to read card data: {ex.Message}";
                     cardData.Data = "NFC Forum Type 2 Tag detected - read error occurred";
-                }
-
-                lock (_lock)
-                {
-                    if (_readers.ContainsKey(readerName))
-                    {
-                        _readers[readerName].HasCard = true;
-                    }
                 }
 
                 SendMessage("card_detected", cardData);
