@@ -163,8 +163,7 @@ namespace NFCService
 
         /// <summary>
         /// Emits exactly one message per insert: card_detected (possibly with Error set) or error
-        /// if connecting fails. HasCard is set after a successful connect, before the pages are read,
-        /// so a removal during the read clears it.
+        /// if connecting fails. HasCard is set only after a successful connect.
         /// </summary>
         private void ReadCard(string readerName)
         {
