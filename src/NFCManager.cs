@@ -210,13 +210,12 @@ namespace NFCService
                         // NDEF data typically starts at page 4
                         var ndefData = new List<byte>();
                         var offset = 4; // Start from NDEF area
-                        // Despite the name this counts bytes: 240 bytes at 4 per read is 60 reads,
-                        // offsets 4 through 63.
-                        var pagesToRead = 240; // Total bytes to read (60 pages of 4 bytes)
+                        // 240 bytes at 4 per read is 60 reads, offsets 4 through 63.
+                        var bytesRemaining = 240; // Total bytes to read (60 pages of 4 bytes)
                         
-                        while (pagesToRead > 0)
+                        while (bytesRemaining > 0)
                         {
-                            var bytesToRead = Math.Min(pagesToRead, 4); // Read one 4-byte page at a time
+                            var bytesToRead = Math.Min(bytesRemaining, 4); // Read one 4-byte page at a time
                             // Offset is the page number in the read command; it advances by one
                             // per 4-byte read, so pages are contiguous. The cast to byte would
                             // wrap past 255, but offset stays at most 63 here.
@@ -238,7 +237,7 @@ namespace NFCService
                                 ndefData.Add(pageResponse[i]);
                             }
                             
-                            pagesToRead -= bytesToRead;
+                            bytesRemaining -= bytesToRead;
                             offset++;
                         }
                         
