@@ -254,8 +254,7 @@ namespace NFCService
                             var numberMatch = new System.Text.RegularExpressions.Regex(@"\d+").Match(firstLine);
                             if (numberMatch.Success)
                             {
-                                var firstRecordNumber = numberMatch.Value;
-                                cardData.FirstRecordNumber = firstRecordNumber;
+                                cardData.FirstRecordNumber = numberMatch.Value;
                             }
                         }
                     }
